@@ -1,0 +1,44 @@
+namespace Launcher.Properties
+{
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
+    {
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+
+        public static Settings Default
+        {
+            get
+            {
+                return defaultInstance;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string autologin
+        {
+            get
+            {
+                return ((string)(this["autologin"]));
+            }
+            set
+            {
+                this["autologin"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string name
+        {
+            get
+            {
+                return ((string)(this["name"]));
+            }
+            set
+            {
+                this["name"] = value;
+            }
+        }
+    }
+}
