@@ -235,8 +235,8 @@ namespace Launcher
                 else {
                     //Mark non-donator-files for deletion
                     uo.Delete = true;
-                    uo.Local = "\\" + (file["dir"].ToString().Length > 0 ? file["dir"].ToString() + "\\" : "") + file["local"].ToString();
-                    uo.Directory = file["dir"].ToString();
+                    uo.Local = file["local"].ToString();
+                    uo.Directory = file["dir"].ToString().Length > 0 ? "\\" + file["dir"].ToString() + "\\" : "";
                     this.filesToUpdate.Add(uo);
                     continue;
                 }
