@@ -110,10 +110,12 @@ namespace Launcher
             WebResponse response = request.GetResponse();
             Stream responseStream = response.GetResponseStream();
             StreamReader reader = new StreamReader(responseStream);
+            string userData = reader.ReadToEnd();
+            response.Close();
 
             try
             {
-                userInfo = JObject.Parse(reader.ReadToEnd());
+                userInfo = JObject.Parse(userData);
             }
             catch (Exception ex)
             {
