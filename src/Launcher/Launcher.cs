@@ -602,7 +602,7 @@ namespace Launcher
             Uri uri = new Uri((sender as LinkLabel).Tag.ToString());
             if (uri.Scheme == "http" || uri.Scheme == "https")
             {
-                Process.Start((sender as LinkLabel).Tag.ToString());
+                OpenInBrowser((sender as LinkLabel).Tag.ToString());
                 Application.Exit();
             }
         }
@@ -611,7 +611,23 @@ namespace Launcher
         {
             Uri uri = new Uri((sender as LinkLabel).Tag.ToString());
             if(uri.Scheme == "http" || uri.Scheme == "https") {
-                Process.Start((sender as LinkLabel).Tag.ToString());
+                OpenInBrowser((sender as LinkLabel).Tag.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Mono cannot shell-execute a web address (it looks it up as a program), so under Mono
+        /// the address is handed to xdg-open instead.
+        /// </summary>
+        private static void OpenInBrowser(String url)
+        {
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                Process.Start("xdg-open", "\"" + url + "\"");
+            }
+            else
+            {
+                Process.Start(url);
             }
         }
 

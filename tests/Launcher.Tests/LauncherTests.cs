@@ -117,16 +117,12 @@ namespace Launcher.Tests
         [Test]
         public void LinksOpenOnlyWebAddressesAndUpdateCloses()
         {
-            // Under Mono, Process.Start looks a URL up on PATH like a program, so a script at
-            // PATH/https:/host/page stands in for the browser and records what was opened.
+            // An xdg-open on PATH stands in for the browser and records what it was asked to open.
             string browser = Path.Combine(Path.GetTempPath(), "browser-" + Guid.NewGuid().ToString("N"));
             string opened = Path.Combine(browser, "opened");
-            foreach (string page in new[] { "https:/example.com/news", "http:/example.com/update" })
-            {
-                Directory.CreateDirectory(Path.Combine(browser, Path.GetDirectoryName(page)));
-                File.WriteAllText(Path.Combine(browser, page), "#!/bin/sh\necho " + page + " >> " + opened + "\n");
-                Process.Start("chmod", "+x " + Path.Combine(browser, page)).WaitForExit();
-            }
+            Directory.CreateDirectory(browser);
+            File.WriteAllText(Path.Combine(browser, "xdg-open"), "#!/bin/sh\necho \"$1\" >> " + opened + "\n");
+            Process.Start("chmod", "+x " + Path.Combine(browser, "xdg-open")).WaitForExit();
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", browser + Path.PathSeparator + path);
             try
@@ -135,11 +131,11 @@ namespace Launcher.Tests
                 Call(form, "newsItem_LinkClicked", new LinkLabel { Tag = "ftp://example.com/news" }, null);
                 Call(form, "newsItem_LinkClicked", new LinkLabel { Tag = "https://example.com/news" }, null);
                 WaitFor(() => File.Exists(opened));
-                Assert.That(File.ReadAllText(opened), Is.EqualTo("https:/example.com/news\n"));
+                Assert.That(File.ReadAllText(opened), Is.EqualTo("https://example.com/news\n"));
                 Assert.That(form.Visible, Is.True);
 
                 Call(form, "f_updateLauncher_LinkClicked", new LinkLabel { Tag = "http://example.com/update" }, null);
-                WaitFor(() => !form.Visible && File.ReadAllText(opened).Contains("update"));
+                WaitFor(() => !form.Visible && File.ReadAllText(opened).EndsWith("http://example.com/update\n"));
             }
             finally
             {
