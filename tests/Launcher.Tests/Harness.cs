@@ -12,8 +12,9 @@ using NUnit.Framework;
 namespace Launcher.Tests
 {
     /// <summary>
-    /// Runs every test in its own temporary HOME, so the user's settings and game folders stay
-    /// as they are, with the game stand-in's wrapper on PATH as the README's start command has it.
+    /// The tests run in a temporary HOME (the README's test command makes one; Mono reads HOME
+    /// once, at start), so the user's settings and game folders stay as they are. The game
+    /// stand-in's wrapper goes on PATH as in the README's start command.
     /// </summary>
     [SetUpFixture]
     public class Harness
@@ -21,11 +22,10 @@ namespace Launcher.Tests
         static readonly Dictionary<string, string> sites = new Dictionary<string, string>();
 
         [OneTimeSetUp]
-        public void UseTemporaryHome()
+        public void CheckHomeAndPath()
         {
-            string home = Path.Combine(Path.GetTempPath(), "launcher-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("HOME", home);
+            if (!LocalAppData.StartsWith(Path.GetTempPath()))
+                throw new InvalidOperationException("Run the tests with HOME in a temporary folder, as the README says.");
             string wrapper = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../../stubs/Game/path"));
             Environment.SetEnvironmentVariable("PATH", wrapper + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
