@@ -213,9 +213,9 @@ namespace Launcher
             String engineDataPath = Path.Combine(appDataPath, "quameRel\\" + api.realm.name + "\\");
             String mediaDataPath = engineDataPath;
 
-            // Major version 6 is taken to mean the newer layout. LaunchGame tests != 5 instead, so
-            // for any other major version the two methods choose different folders.
-            if (Environment.OSVersion.Version.Major == 6)
+            // Any major version but 5 (XP) takes the newer layout, as in LaunchGame, so both
+            // methods choose the same folders.
+            if (Environment.OSVersion.Version.Major != 5)
             {
                 // We are running Vista or newer
                 // Due to path virtualisation the local app data is probably not where we want the media files to live
