@@ -392,7 +392,11 @@ namespace Launcher
                 }
 
                 f_newsPanel.Visible = true;
-                SetFormEnabled(true);
+                // A login started before this reply keeps the form as the worker left it.
+                if (!worker.IsBusy && !readyToLaunch)
+                {
+                    SetFormEnabled(true);
+                }
             }
             catch (Exception x)
             {

@@ -205,11 +205,18 @@ namespace Launcher.Tests
         [Test]
         public void UpdateDownloadsTheContentThenThePlayButtonLaunches()
         {
-            Launcher form = OpenOnline();
+            Launcher form = Open(SiteUrl());
             List<string> statuses = new List<string>();
             Get<Label>(form, "f_status").TextChanged += (sender, e) => statuses.Add(((Label)sender).Text);
             EnterLogin(form, "player@example.com", "standard");
-            Call(form, "Login_Click", null, EventArgs.Empty);
+            // Enter is pressed while the site's info reply is handled, before that reply enables the
+            // form: the reply must leave the form as the login set it.
+            Panel news = Get<Panel>(form, "f_newsPanel");
+            EventHandler enter = null;
+            enter = (sender, e) => { news.VisibleChanged -= enter; Call(form, "OnKeyDown", null, new KeyEventArgs(Keys.Return)); };
+            news.VisibleChanged += enter;
+            WaitFor(() => news.Visible);
+            Assert.That(Get<PictureBox>(form, "f_login").Enabled, Is.False);
             WaitFor(() => (string)Get<PictureBox>(form, "f_login").Tag == "ready");
 
             Assert.That(statuses, Has.Some.Match(@"^Downloading file [1-3] of 3 \(0\.0MB remaining\)$"));
