@@ -219,7 +219,8 @@ namespace Launcher.Tests
             Assert.That(Get<PictureBox>(form, "f_login").Enabled, Is.False);
             WaitFor(() => (string)Get<PictureBox>(form, "f_login").Tag == "ready");
 
-            Assert.That(statuses, Has.Some.Match(@"^Downloading file [1-3] of 3 \(0\.0MB remaining\)$"));
+            // A progress event can come after the last file is done, so the file number is not checked.
+            Assert.That(statuses, Has.Some.Match(@"^Downloading file \d of 3 \(0\.0MB remaining\)$"));
             Assert.That(statuses, Has.Member("QUAKE LIVE is ready to play!"));
             Assert.That(File.Exists(Path.Combine(EnginePath, "quakelive.exe")), Is.True);
             Assert.That(Directory.GetFiles(Path.Combine(MediaPath, "baseq3")), Has.Length.EqualTo(2));
