@@ -310,7 +310,7 @@ namespace Launcher
         {
             foreach (string file in files)
             {
-                if (!Regex.IsMatch(Path.GetExtension(file), @".log|.dmp|.pak|.cfg"))
+                if (!Regex.IsMatch(Path.GetExtension(file), @"^\.(log|dmp|pak|cfg)$"))
                 {
                     if (!validFiles.Contains(Path.GetFileName(file)))
                     {
@@ -340,7 +340,7 @@ namespace Launcher
             {
                 var fullPath = (file.IsEngineFile ? this.enginePath : this.mediaPath) + (file.Directory.Length > 0 ? file.Directory + "\\" : "") + file.Local;
 
-                if (File.Exists(fullPath))
+                if (file.Delete && File.Exists(fullPath))
                 {
                     try
                     {
@@ -419,6 +419,9 @@ namespace Launcher
                 Console.WriteLine("API: Failed to move downloaded file:");
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
+                this.downloadSuccessful = false;
+                this.downloadInProgress = false;
+                return;
             }
 
 
