@@ -131,7 +131,7 @@ namespace Launcher
                 throw new Exception(userInfo["MSG"].ToString());
             }
 
-            isLoggedIn = (userInfo["LOGGED_IN"] != null && (Boolean)userInfo["LOGGED_IN"]) ? true : false;
+            isLoggedIn = userInfo["LOGGED_IN"] != null && (Boolean)userInfo["LOGGED_IN"];
 
             if (!isLoggedIn)
             {
@@ -216,7 +216,7 @@ namespace Launcher
                     }
                 }
                 
-                //Convert manifest data into UpdateOperatio class
+                //Convert manifest data into UpdateOperation class
                 string localPath = (engineFile ? this.enginePath : this.mediaPath) + "\\" + (file["dir"].ToString().Length > 0 ? file["dir"].ToString() + "\\" : "") + file["local"];
                 if (!IsWithinFolder(engineFile ? this.enginePath : this.mediaPath, localPath))
                 {
@@ -253,7 +253,6 @@ namespace Launcher
                 else
                 {
                     //Check file checksum to find outdated files
-                    System.IO.FileInfo fileinfo = new System.IO.FileInfo(localPath);
                     var stream = new System.IO.BufferedStream(System.IO.File.OpenRead(localPath), 1048576);
 
                     MD5 md5 = MD5.Create();
