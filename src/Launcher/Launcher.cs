@@ -76,7 +76,7 @@ namespace Launcher
 
             InitializeComponent();
 
-            api.GetLauncherInfo(launcherInfo_DownloadDataCompleted);
+            api.GetLauncherInfo(launcherInfo_DownloadStringCompleted);
 
             if (Properties.Settings.Default.autologin.Length > 0)
             {
@@ -345,7 +345,7 @@ namespace Launcher
         /// failure or network error falls through to the catch and shows the server as offline. In
         /// that case the form is not enabled a second time here.
         /// </summary>
-        void launcherInfo_DownloadDataCompleted(object sender, DownloadStringCompletedEventArgs e)
+        void launcherInfo_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
             try
             {

@@ -54,15 +54,15 @@ namespace Launcher
 
         public void GetLauncherInfo(DownloadStringCompletedEventHandler complete_callback)
         {
-            WebClient news = new WebClient();
-			news.Proxy = null;
-            news.DownloadStringCompleted += new DownloadStringCompletedEventHandler(news_DownloadStringCompleted);
-            news.DownloadStringCompleted += complete_callback;
+            WebClient launcherInfo = new WebClient();
+			launcherInfo.Proxy = null;
+            launcherInfo.DownloadStringCompleted += new DownloadStringCompletedEventHandler(launcherInfo_DownloadStringCompleted);
+            launcherInfo.DownloadStringCompleted += complete_callback;
 
-            news.DownloadStringAsync(new Uri(this.realm.secureSiteUrl + "/launcher/info?version=" + Assembly.GetExecutingAssembly().GetName().Version));
+            launcherInfo.DownloadStringAsync(new Uri(this.realm.secureSiteUrl + "/launcher/info?version=" + Assembly.GetExecutingAssembly().GetName().Version));
         }
 
-        void news_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
+        void launcherInfo_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
             if (e.Cancelled || e.Error != null)
             {
@@ -73,13 +73,13 @@ namespace Launcher
 
             try
             {
-                JObject newsObject = JObject.Parse(e.Result);
-                this.realm.name = newsObject["REALM"].ToString();
-                this.realm.cdnUrl = newsObject["CDN_URL"].ToString();
-                this.realm.siteUrl = newsObject["WEB_URL"].ToString();
+                JObject launcherInfo = JObject.Parse(e.Result);
+                this.realm.name = launcherInfo["REALM"].ToString();
+                this.realm.cdnUrl = launcherInfo["CDN_URL"].ToString();
+                this.realm.siteUrl = launcherInfo["WEB_URL"].ToString();
 
                 // In Mono, it's apparently impossible to set cookies to a custom domain, even if it's manually spelled out to be a domain with TLD intact.
-                this.realm.cookieDomain = Type.GetType("Mono.Runtime") != null ? newsObject["COOKIE_DOMAIN"].ToString() : realm.secureSiteUrl;  
+                this.realm.cookieDomain = Type.GetType("Mono.Runtime") != null ? launcherInfo["COOKIE_DOMAIN"].ToString() : realm.secureSiteUrl;  
 
                 this.realm.valid = true;
             }
