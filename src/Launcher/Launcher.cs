@@ -56,7 +56,7 @@ namespace Launcher
 
             try
             {
-                logStream = new FileStream(Path.GetTempPath() + "/./quakelive_launcher.log", FileMode.Create, FileAccess.Write);
+                logStream = new FileStream(Path.Combine(Path.GetTempPath(), "quakelive_launcher.log"), FileMode.Create, FileAccess.Write);
                 writer = new StreamWriter(logStream);
                 writer.AutoFlush = true;
                 Console.SetOut(writer);
@@ -129,8 +129,7 @@ namespace Launcher
 
         void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            String statusMessage = e.UserState as String;
-            f_status.Text = statusMessage;
+            f_status.Text = e.UserState as String;
 
             // -1 is a private sentinel for "busy, no known progress": the bar switches to marquee
             // and any earlier percentage is ignored.
@@ -329,12 +328,11 @@ namespace Launcher
             // NaN that is then cast.
             if (api.totalBytes != 0)
             {
-                progress = (int)((((double)api.currentBytes) / ((double)api.totalBytes))*100);
+                progress = (int)((double)api.currentBytes / api.totalBytes * 100);
             }
 
-            String size;
             double remaining = (api.totalBytes - api.currentBytes) / 1000000.0;
-            size = remaining.ToString("F1");
+            String size = remaining.ToString("F1");
 
             // currentFileIndex counts from zero, so one is added for the "file N of M" text.
             worker.ReportProgress(progress, "Downloading file " + (api.currentFileIndex + 1) + " of "+api.filesToUpdate.Count+" ("+size+"MB remaining)");
@@ -352,7 +350,7 @@ namespace Launcher
                 Console.WriteLine("Got Launcher info from site: " + e.Result);
                 JObject response = JObject.Parse(e.Result);
 
-                if (((bool)response["CLIENT_UPDATED"]) == true)
+                if ((bool)response["CLIENT_UPDATED"])
                 {
                     f_serverStatus.Text = "QUAKE LIVE is Online.";
                 }
