@@ -407,15 +407,14 @@ namespace Launcher
         }
 
         /// <summary>
-        /// The parameter really means "idle". True shows the inputs and hides the progress bar, and
-        /// false does the reverse. Only one of the two login panels is ever visible, chosen by
-        /// whether autologin cookies are stored.
+        /// True shows the inputs and hides the progress bar, and false does the reverse. Only one
+        /// of the two login panels is ever visible, chosen by whether autologin cookies are stored.
         /// </summary>
-        private void SetFormEnabled(bool visible)
+        private void SetFormEnabled(bool enabled)
         {
-            Console.WriteLine("SetFormEnabled: "+visible);
-            f_loginForm.Visible = (autologin != null) ? false : visible;
-            f_autoForm.Visible = (autologin == null) ? false : visible;
+            Console.WriteLine("SetFormEnabled: "+enabled);
+            f_loginForm.Visible = (autologin != null) ? false : enabled;
+            f_autoForm.Visible = (autologin == null) ? false : enabled;
             if (autologinName != null)
             {
                 f_rememberLabel.Text = "Will automatically login as " + autologinName + ".";
@@ -424,8 +423,8 @@ namespace Launcher
             // An invalid realm keeps the play button disabled whatever state the form is in.
             if (api.realm.valid)
             {
-                f_login.Enabled = visible;
-                f_login.Image = (visible) ? f_playButtonList.Images["normal"] : f_playButtonList.Images["disabled"];
+                f_login.Enabled = enabled;
+                f_login.Image = (enabled) ? f_playButtonList.Images["normal"] : f_playButtonList.Images["disabled"];
             }
             else
             {
@@ -433,13 +432,13 @@ namespace Launcher
                 f_login.Image = f_playButtonList.Images["disabled"];
             }
 
-            f_progress.Visible = !visible;
+            f_progress.Visible = !enabled;
             f_progress.Style = ProgressBarStyle.Continuous;
             f_progress.Value = 0;
 
-            f_clearSettingsLink.Visible = visible;
+            f_clearSettingsLink.Visible = enabled;
  
-            if (visible)
+            if (enabled)
             {
                 f_email.Focus();
             }
